@@ -11,8 +11,15 @@ namespace wsWellaNia
     {
         private static readonly HttpClient httpClient = new HttpClient();
         public static HttpClient HttpClient { get { return httpClient; } }
+        // WELLANIA_SERVIDOR: dirección base que reemplaza a la de cada URL externa (ruta y consulta se conservan)
+        private static string Servidor(string url)
+        {
+            string servidor = Environment.GetEnvironmentVariable("WELLANIA_SERVIDOR");
+            return string.IsNullOrEmpty(servidor) ? url : servidor.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
         public static (string Status, string Body) Get(string url)
         {
+            url = Servidor(url);
             var resp = HttpClient.GetAsync(url).GetAwaiter().GetResult();
             var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return (resp.StatusCode.ToString(), body);
@@ -20,6 +27,7 @@ namespace wsWellaNia
 
         public static (string Status, string Body) PostForm(string url, IEnumerable<KeyValuePair<string, string>> data)
         {
+            url = Servidor(url);
             var content = new FormUrlEncodedContent(data);
             var resp = HttpClient.PostAsync(url, content).GetAwaiter().GetResult();
             var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -28,6 +36,7 @@ namespace wsWellaNia
         
         public static (string Status, string Body) PutForm(string url, IEnumerable<KeyValuePair<string, string>> data)
         {
+            url = Servidor(url);
             var content = new FormUrlEncodedContent(data);
             var resp = HttpClient.PutAsync(url, content).GetAwaiter().GetResult();
             var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -36,6 +45,7 @@ namespace wsWellaNia
 
         public static (string Status, string Body) DeleteWithBody(string url, string body, string mediaType = "text/plain")
         {
+            url = Servidor(url);
             var req = new HttpRequestMessage(HttpMethod.Delete, url)
             {
                 Content = new StringContent(body, System.Text.Encoding.UTF8, mediaType)
@@ -48,7 +58,7 @@ namespace wsWellaNia
 
         public static string GetConnection()
         {
-            return "datasource=127.0.0.1;port=3306;username=root;password=<password>;database=ventawellania;charset=utf8mb4;";
+            return Environment.GetEnvironmentVariable("WELLANIA_CONEXION") ?? "datasource=127.0.0.1;port=3306;username=root;password=<password>;database=ventawellania;charset=utf8mb4;";
         }
 
         public static string GetArticulos()
@@ -109,7 +119,7 @@ namespace wsWellaNia
         {
             try
             {
-                PublicIp = HttpClient.GetStringAsync("https://api.ipify.org").GetAwaiter().GetResult();
+                PublicIp = HttpClient.GetStringAsync(Servidor("https://api.ipify.org")).GetAwaiter().GetResult();
                 return PublicIp;
             }
             catch (Exception)
