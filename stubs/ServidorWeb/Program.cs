@@ -18,6 +18,8 @@ JsonArray Tabla(string nombre)
     return tabla;
 }
 
+void Escribir() => File.WriteAllText(rutaDatos, datos.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+
 bool MismaSucursal(JsonNode fila, string campo, string sucursal) =>
     string.Equals(((string)fila[campo])?.Trim(), sucursal?.Trim(), StringComparison.OrdinalIgnoreCase);
 
@@ -39,7 +41,7 @@ IResult Guardar(string tabla, JsonObject fila, Func<JsonNode, bool> duplicado)
             return Results.Text("duplicate");
         }
         Tabla(tabla).Add(fila);
-        File.WriteAllText(rutaDatos, datos.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        Escribir();
         Console.WriteLine(tabla + " recibido: " + fila.ToJsonString());
         return Results.Text("ok");
     }
@@ -77,7 +79,7 @@ app.MapPut("/sucursales/index.php", async (HttpRequest request) =>
             Tabla("sucursales").Add(fila = new JsonObject());
         foreach (var campo in recibida)
             fila[campo.Key] = campo.Value.DeepClone();
-        File.WriteAllText(rutaDatos, datos.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        Escribir();
         Console.WriteLine("sucursal sincronizada: " + fila.ToJsonString());
     }
     return Results.Text("ok");
