@@ -47,19 +47,16 @@ IResult Guardar(string tabla, JsonObject fila, Func<JsonNode, bool> duplicado)
     }
 }
 
-IResult Listar(string tabla)
+// Filas de una tabla como arreglo JSON: todas, o las que pasan el filtro, con todos sus campos o los que se elijan
+IResult Listar(string tabla, Func<JsonNode, bool> filtro = null, Func<JsonNode, JsonNode> campos = null)
 {
     lock (candado)
-        return Results.Text(Tabla(tabla).ToJsonString(), "application/json");
+        return Results.Text(new JsonArray(Tabla(tabla).Where(filtro ?? (_ => true))
+            .Select(campos ?? (f => f.DeepClone())).ToArray()).ToJsonString(), "application/json");
 }
 
-IResult Sucursales(string sucursal)
-{
-    lock (candado)
-        return Results.Text(new JsonArray(Tabla("sucursales")
-            .Where(s => sucursal == null || MismaSucursal(s, "sucursal", sucursal))
-            .Select(s => s.DeepClone()).ToArray()).ToJsonString(), "application/json");
-}
+IResult Sucursales(string sucursal) =>
+    Listar("sucursales", s => sucursal == null || MismaSucursal(s, "sucursal", sucursal));
 
 app.MapGet("/", (HttpContext ctx) => Results.Text(ctx.Connection.RemoteIpAddress.MapToIPv4().ToString()));
 app.MapGet("/articulos/index.php", () => Listar("articulos"));
@@ -86,12 +83,7 @@ app.MapPut("/sucursales/index.php", async (HttpRequest request) =>
 });
 
 app.MapGet("/tickets/index.php", (string sucursal) =>
-{
-    lock (candado)
-        return Results.Text(new JsonArray(Tabla("tickets")
-            .Where(t => MismaSucursal(t, "sucursal_ticket", sucursal))
-            .Select(t => (JsonNode)new JsonObject { ["fecha"] = (string)t["fecha_ticket"] }).ToArray()).ToJsonString(), "application/json");
-});
+    Listar("tickets", t => MismaSucursal(t, "sucursal_ticket", sucursal), t => new JsonObject { ["fecha"] = (string)t["fecha_ticket"] }));
 
 app.MapPost("/tickets/index.php", async (HttpRequest request) =>
 {

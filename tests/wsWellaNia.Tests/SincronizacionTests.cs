@@ -90,6 +90,7 @@ namespace wsWellaNia.Tests
             {
                 sustituto.Kill(true);
                 sustituto.WaitForExit();
+                File.Delete(archivo);
             }
         }
 
