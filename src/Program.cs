@@ -208,24 +208,24 @@ namespace wsWellaNia
             string status;
             do
             {
-                string articulosResponse_;
-                (status, articulosResponse_) = Connection.Get(Connection.GetArticulos());
+                string articulosResponse;
+                (status, articulosResponse) = Connection.Get(Connection.GetArticulos());
                 if (status.Equals("OK"))
                 {
                     TruncateArticulosLocal();
                     Console.WriteLine("Procesando Articulo, el status es: " + status);
-                    foreach (dynamic _row in JArray.Parse(articulosResponse_).Children())
+                    foreach (dynamic row in JArray.Parse(articulosResponse).Children())
                     {
-                        Console.WriteLine(_row["id_articulo"]);
-                        IDArticuloWeb = _row["id_articulo"];
-                        ArticuloWeb = _row["articulo"];
-                        PrecioPublicoWeb = _row["preciopublico"];
-                        PrecioMatutinoWeb = _row["preciomatutino"];
-                        PrecioVespertinoWeb = _row["preciovespertino"];
-                        PrecioNocturnoWeb = _row["precionocturno"];
-                        CodigoWeb = _row["codigo"];
-                        SeccionWeb = _row["seccion"];
-                        Comando = _row["comando"];
+                        Console.WriteLine(row["id_articulo"]);
+                        IDArticuloWeb = row["id_articulo"];
+                        ArticuloWeb = row["articulo"];
+                        PrecioPublicoWeb = row["preciopublico"];
+                        PrecioMatutinoWeb = row["preciomatutino"];
+                        PrecioVespertinoWeb = row["preciovespertino"];
+                        PrecioNocturnoWeb = row["precionocturno"];
+                        CodigoWeb = row["codigo"];
+                        SeccionWeb = row["seccion"];
+                        Comando = row["comando"];
                         InsertArticulo_Local(
                             IDArticuloWeb,
                             ArticuloWeb,
@@ -299,11 +299,11 @@ namespace wsWellaNia
                 {
                     TruncateSeccionArticulosLocal();
                     Console.WriteLine("Procesando Seccion, el status es: " + status);
-                    foreach (dynamic _row in JArray.Parse(seccionArticulosResponse).Children())
+                    foreach (dynamic row in JArray.Parse(seccionArticulosResponse).Children())
                     {
-                        Console.WriteLine(_row["id_seccionArticulos"]);
-                        IDSeccionArticulosWeb = _row["id_seccionArticulos"];
-                        SeccionArticulosWeb = _row["seccionarticulos"];
+                        Console.WriteLine(row["id_seccionArticulos"]);
+                        IDSeccionArticulosWeb = row["id_seccionArticulos"];
+                        SeccionArticulosWeb = row["seccionarticulos"];
                         InsertSeccionArticulo_Local(
                             IDSeccionArticulosWeb,
                             SeccionArticulosWeb);
@@ -803,17 +803,17 @@ namespace wsWellaNia
             string status;
             do
             {
-                string horariosResponse_;
-                (status, horariosResponse_) = Connection.Get(Connection.GetHorarios());
+                string horariosResponse;
+                (status, horariosResponse) = Connection.Get(Connection.GetHorarios());
                 if (status.Equals("OK"))
                 {
                     TruncateHorariosLocal();
                     Console.WriteLine("Procesando Seccion, el status es: " + status);
-                    foreach (dynamic _row in JArray.Parse(horariosResponse_).Children())
+                    foreach (dynamic row in JArray.Parse(horariosResponse).Children())
                     {
-                        Console.WriteLine(_row["horario"]);
-                        HorarioInicial = _row["inicial"];
-                        HorarioFinal = _row["final"];
+                        Console.WriteLine(row["horario"]);
+                        HorarioInicial = row["inicial"];
+                        HorarioFinal = row["final"];
                         InsertHorarios_Local(
                             HorarioInicial,
                             HorarioFinal);
@@ -877,18 +877,18 @@ namespace wsWellaNia
             string status;
             do
             {
-                string paquetesResponse_;
-                (status, paquetesResponse_) = Connection.Get(Connection.GetPaquetes());
+                string paquetesResponse;
+                (status, paquetesResponse) = Connection.Get(Connection.GetPaquetes());
                 if (status.Equals("OK"))
                 {
                     TruncatePaquetesLocal();
                     Console.WriteLine("Procesando Paquetes, el status es: " + status);
-                    foreach (dynamic _row in JArray.Parse(paquetesResponse_).Children())
+                    foreach (dynamic row in JArray.Parse(paquetesResponse).Children())
                     {
-                        Console.WriteLine(_row["id_paquete"]);
-                        IDPaquete = _row["id_paquete"];
-                        IDArticulo = _row["id_articulo"];
-                        Cantidad = _row["cantidad"];
+                        Console.WriteLine(row["id_paquete"]);
+                        IDPaquete = row["id_paquete"];
+                        IDArticulo = row["id_articulo"];
+                        Cantidad = row["cantidad"];
                         InsertPaquetes_Local(
                             IDPaquete,
                             IDArticulo,
