@@ -143,8 +143,8 @@ namespace wsWellaNia
             return dias;
         }
         #endregion
-        #region Obtener días locales faltantes de forma masiva
-        public static List<DateTime> ObtenerDiasFaltantesLocal(int diasAtras = 30)
+        #region Obtener días locales con datos de forma masiva
+        public static List<DateTime> ObtenerDiasLocales(int diasAtras = 30)
         {
             var dias = new List<DateTime>();
             string sql = @"
@@ -763,7 +763,7 @@ namespace wsWellaNia
             Console.WriteLine("Última actualización en Hostinger: " + FechaActualizacion);
 
             // 1) Saber qué días tiene la sucursal localmente (últimos 30 días)
-            var diasLocales = ObtenerDiasFaltantesLocal(30);
+            var diasLocales = ObtenerDiasLocales(30);
             Console.WriteLine("Días con datos locales encontrados: " + diasLocales.Count);
             Console.WriteLine("  Locales:  " + (diasLocales.Count > 0 ? string.Join(", ", diasLocales.Select(d => d.ToString("yyyy-MM-dd"))) : "(ninguno)"));
 
