@@ -13,8 +13,8 @@ namespace wsWellaNia
     class Program
     {
 
-        private const string EsEfectivo = "EFECTIVO";
-        private const string EsTarjeta  = "TARJETA";
+        private const string CuentaEfectivo = "EFECTIVO";
+        private const string CuentaTarjeta  = "TARJETA";
         #region Variables
         public static int IDArticuloWeb { get; private set; }
         public static string ArticuloWeb { get; private set; }
@@ -648,8 +648,8 @@ namespace wsWellaNia
                     string FechaStr  = DateTime.Parse(reader.GetString(1)).ToString("yyyy-MM-dd HH:mm:ss");
                     string Cuenta    = reader.GetString(2);
                     decimal Abono    = reader.IsDBNull(3) ? 0m : decimal.Parse(reader.GetString(3));
-                    decimal Efectivo = Cuenta == EsEfectivo ? Abono : 0m;
-                    decimal Tarjeta  = Cuenta == EsTarjeta  ? Abono : 0m;
+                    decimal Efectivo = Cuenta == CuentaEfectivo ? Abono : 0m;
+                    decimal Tarjeta  = Cuenta == CuentaTarjeta  ? Abono : 0m;
                     string Turno     = reader.IsDBNull(4) ? "" : reader.GetString(4);
                     string Usuario   = reader.IsDBNull(5) ? "" : reader.GetString(5);
                     Tickets_Remoto(ID_Ticket, FechaStr, SucursalActual, Efectivo, Tarjeta, Turno, Usuario);
