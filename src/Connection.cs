@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using wsWellaNia;
 
 namespace wsWellaNia
 {

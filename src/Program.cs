@@ -58,8 +58,7 @@ namespace wsWellaNia
             GetOne_Ticket_Remoto();
             var date = DateTime.Now;
             stopWatch.Stop();
-            var ts = stopWatch.Elapsed;
-            string duration = ts.ToString(@"hh\:mm\:ss\.fff");
+            string duration = stopWatch.Elapsed.ToString(@"hh\:mm\:ss\.fff");
             UpdateSucursal_Remoto(ID_Sucursal, Sucursal, Domicilio, IP_Sucursal, date.ToString(), duration);
             Console.WriteLine("Time elapsed: {0}", duration);
             Connection.SendLog(SucursalActual ?? "desconocida", IP_Sucursal ?? "desconocida", duration, loggingWriter.GetLog());
@@ -71,8 +70,7 @@ namespace wsWellaNia
         {
             var dt = DateTime.Now;
             HoyDate = new DateTime(dt.Year, dt.Month, dt.Day);
-            var Date = HoyDate.AddDays(-1).AddMilliseconds(-1);
-            return Date.ToString("yyyy-MM-dd HH:mm:ss");
+            return HoyDate.AddDays(-1).AddMilliseconds(-1).ToString("yyyy-MM-dd HH:mm:ss");
         }
         #endregion
         #region Fecha Actual, Hoy.
